@@ -189,7 +189,8 @@ namespace MKVLibrary
             backTrace = new LinkedList<stackElement>();
             retTags = new MKVTags();
             // Get the file.
-            br = new BinaryReader(File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            // Unbuffered, so the reader always sees what the writer has put on disk.
+            br = new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1));
             if (!readOnly)
                 bw = new BinaryWriter(File.Open(filename, FileMode.Open, FileAccess.Write, FileShare.ReadWrite));
 
