@@ -180,6 +180,7 @@ namespace MKVLibrary
             stackElement currentElement;
 
             // Reset everything.
+            duration = 0;
             segmentOffset = segmentDataOffset = seekHeadOffset = secondarySeekHeadOffset = chaptersOffset = clustersOffset = segmentInfoOffset = tracksOffset = attachmentsOffset = tagsOffset = cuesOffset = -1;
             clustersWritten = chaptersWritten = tagsWritten = NoSecondarySeekNeeded = cuesWritten = attachmentsWritten = tracksWritten = segmentInfoWritten = false;
 
@@ -596,22 +597,15 @@ namespace MKVLibrary
 			timecodeScale = ReadNumber(len);
 		}
 		/// <summary>
-		/// Reads 4 bytes only. They are big-endian, so they are reversed for BitConverter, which
-		/// reads host order and is little-endian on usual .NET Framework hosts.
+		/// Reads len bytes: 4 as a float, 8 as a double. They are big-endian, so they are reversed
+		/// for BitConverter, which reads host order and is little-endian on usual .NET hosts.
 		/// </summary>
 		private static void Duration (long len)
 		{
-            // Only available in float!?  So much for streaming...
-            byte[] b1 = new byte[4];
-            byte[] b2 = new byte[4];
+            byte[] b2 = br.ReadBytes((int)len);
+            Array.Reverse(b2);
 
-            b1 = br.ReadBytes(4);
-            b2[0] = b1[3];
-            b2[1] = b1[2];
-            b2[2] = b1[1];
-            b2[3] = b1[0];
-
-            duration = BitConverter.ToSingle(b2, 0);
+            duration = len == 8 ? (float)BitConverter.ToDouble(b2, 0) : BitConverter.ToSingle(b2, 0);
         }
 
 		private static void Segment (long len)
