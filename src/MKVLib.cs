@@ -221,6 +221,14 @@ namespace MKVLibrary
             if (segmentOffset == -1)
                 RaiseCustomException("No Segment Element in file.");
 
+            // The secondary SeekHead lies past the first Cluster, so its Seeks are processed here.
+            if (secondarySeekHeadOffset != -1)
+            {
+                readComplete = false;
+                br.BaseStream.Seek(secondarySeekHeadOffset, SeekOrigin.Begin);
+                ProcessSubElements(GetID().len);
+            }
+
             // SeekHead time. We are going to create the primary SeekHead now.  It will be stored and written during WriteData.
             byte[] primary;
             // The SeekHead's current span, including trailing Voids, is the space a rewritten
@@ -564,7 +572,8 @@ namespace MKVLibrary
                     tagsOffset = pos;
 					break;
 				case 0x114D9B74:
-					// I don't care.
+					// A secondary SeekHead, read by OpenFile after the main loop.
+                    secondarySeekHeadOffset = pos;
 					break;
 				case 0x1C53BB6B:
                     cuesOffset = pos;
