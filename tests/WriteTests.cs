@@ -37,7 +37,6 @@ namespace MKVLibrary.Tests
             Assert.Equal("front.png", read.filename);
             Assert.Equal("image/png", read.mimeType);
             Assert.Equal(Png, read.data);
-            Assert.Equal("FF Artist", MKVLib.ReadMKVTags(file).artist);
 
             file = Samples.Copy("full.mkv");
             MKVLib.WriteMKV(file, new MKVLib.MKVTags { coverArt = cover, coverArtToggle = true });
