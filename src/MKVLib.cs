@@ -22,11 +22,18 @@ namespace MKVLibrary
         {
             MKVTags retTags;
 
-            retTags = OpenFile(filename);
-
-            br.Close();
-            if (bw != null)
-                bw.Close();
+            // The streams are closed on errors too, so a failed read does not keep the file open.
+            try
+            {
+                retTags = OpenFile(filename);
+            }
+            finally
+            {
+                if (br != null)
+                    br.Close();
+                if (bw != null)
+                    bw.Close();
+            }
 
             return retTags;
         }
@@ -101,16 +108,24 @@ namespace MKVLibrary
         {
             MKVTags currentTags;
 
-            currentTags = OpenFile(filename,false);
+            // The streams are closed on errors too, so a failed write does not keep the file open.
+            try
+            {
+                currentTags = OpenFile(filename,false);
 
-            // Merge tags.
-            MergeTags(ref tags, currentTags);
+                // Merge tags.
+                MergeTags(ref tags, currentTags);
 
-            // Write those bad boys.
-            WriteData(tags);
-
-            br.Close();
-            bw.Close();
+                // Write those bad boys.
+                WriteData(tags);
+            }
+            finally
+            {
+                if (br != null)
+                    br.Close();
+                if (bw != null)
+                    bw.Close();
+            }
 
             return true;
         }
