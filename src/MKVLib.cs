@@ -248,9 +248,9 @@ namespace MKVLibrary
             byte[] primary;
             // The SeekHead's current span, including trailing Voids, is the space a rewritten
             // SeekHead may use.
-            long secondaryLen = GetCollapsedBlockSize(seekHeadOffset);
+            long primaryLen = GetCollapsedBlockSize(seekHeadOffset);
 
-            primary = CreatePrimarySeekHead(secondarySeekHeadOffset, secondaryLen, false);
+            primary = CreatePrimarySeekHead(secondarySeekHeadOffset, primaryLen, false);
 
             if (primary == null)
             {
@@ -626,10 +626,10 @@ namespace MKVLibrary
 		/// </summary>
 		private static void Duration (long len)
 		{
-            byte[] b2 = br.ReadBytes((int)len);
-            Array.Reverse(b2);
+            byte[] bytes = br.ReadBytes((int)len);
+            Array.Reverse(bytes);
 
-            duration = len == 8 ? (float)BitConverter.ToDouble(b2, 0) : BitConverter.ToSingle(b2, 0);
+            duration = len == 8 ? (float)BitConverter.ToDouble(bytes, 0) : BitConverter.ToSingle(bytes, 0);
         }
 
 		private static void Segment (long len)
@@ -788,16 +788,16 @@ namespace MKVLibrary
                         CreateVoid(bw.BaseStream.Position, primaryLen,true);
                     if (NoSecondarySeekNeeded == false)
                     {
-                        primary = CreateSecondarySeekHead(seekAdjust);
+                        byte[] secondary = CreateSecondarySeekHead(seekAdjust);
 
                         // Size needs to be 6 bytes long so that the primary SeekHead can be created independent of the secondary offset.
-                        long sLen = primary.Length - 6;
+                        long sLen = secondary.Length - 6;
                         data = CreateDataSizeField(sLen, 2);
-                        primary[4] = data[1];
-                        primary[5] = data[0];
+                        secondary[4] = data[1];
+                        secondary[5] = data[0];
                         // The length returned by ReplaceBlock is the growth of the file, which
                         // must be added to the Segment size.
-                        sLen = ReplaceBlock(ref secondarySeekHeadOffset, primary);
+                        sLen = ReplaceBlock(ref secondarySeekHeadOffset, secondary);
                         if (segmentOffset != -1)
                         {
                             IncreaseSegmentSize(sLen);
@@ -1288,24 +1288,24 @@ namespace MKVLibrary
             }
             eLen = CreateDataSizeField(chTotalLen);
             len = chTotalLen + eLen.Length + 2;
-            byte[] chapterCreate = CreateDataSizeField(len);
-            len = len + chapterCreate.Length + 4;
+            byte[] chaptersLen = CreateDataSizeField(len);
+            len = len + chaptersLen.Length + 4;
             // The 6 is the 4-byte Chapters ID plus the 2-byte 0x45B9 ID.
-            byte[] addit = new byte[chTotalLen + eLen.Length + chapterCreate.Length + 6 ];
-            addit[0] = 0x10;
-            addit[1] = 0x43;
-            addit[2] = 0xA7;
-            addit[3] = 0x70;
+            byte[] chaptersData = new byte[chTotalLen + eLen.Length + chaptersLen.Length + 6 ];
+            chaptersData[0] = 0x10;
+            chaptersData[1] = 0x43;
+            chaptersData[2] = 0xA7;
+            chaptersData[3] = 0x70;
             int offset = 4;
-            for (int i = chapterCreate.Length - 1; i >= 0; i--)
+            for (int i = chaptersLen.Length - 1; i >= 0; i--)
             {
-                addit[offset++] = chapterCreate[i];
+                chaptersData[offset++] = chaptersLen[i];
             }
-            addit[offset++] = 0x45;
-            addit[offset++] = 0xB9;
+            chaptersData[offset++] = 0x45;
+            chaptersData[offset++] = 0xB9;
             for (int i = eLen.Length - 1; i >= 0; i--)
             {
-                addit[offset++] = eLen[i];
+                chaptersData[offset++] = eLen[i];
             }
             for (int i = 0; i < chapters.Length; i++)
             {
@@ -1323,15 +1323,15 @@ namespace MKVLibrary
                     length = 4 + cnLen.Length + cdLen.Length + stLen.Length + GetDataSizeLength(st) + enLen.Length +
                         GetDataSizeLength(en) + name.Length;
                     edLen = CreateDataSizeField(length);
-                    addit[offset++] = 0xB6;
+                    chaptersData[offset++] = 0xB6;
                     for (int j = edLen.Length - 1; j >= 0; j--)
                     {
-                        addit[offset++] = edLen[j];
+                        chaptersData[offset++] = edLen[j];
                     }
-                    addit[offset++] = 0x91;
+                    chaptersData[offset++] = 0x91;
                     for (int j = stLen.Length - 1; j >= 0; j--)
                     {
-                        addit[offset++] = stLen[j];
+                        chaptersData[offset++] = stLen[j];
                     }
                     // Only the low len bytes of the little-endian long are written, highest first,
                     // which gives big-endian with no leading zeros.
@@ -1339,36 +1339,36 @@ namespace MKVLibrary
                     len = GetDataSizeLength(st);
                     for (int j = len - 1; j >= 0; j--)
                     {
-                        addit[offset++] = temp[j];
+                        chaptersData[offset++] = temp[j];
                     }
-                    addit[offset++] = 0x92;
+                    chaptersData[offset++] = 0x92;
                     for (int j = enLen.Length - 1; j >= 0; j--)
                     {
-                        addit[offset++] = enLen[j];
+                        chaptersData[offset++] = enLen[j];
                     }
                     temp = BitConverter.GetBytes(en);
                     len = GetDataSizeLength(en);
                     for (int j = len - 1; j >= 0; j--)
                     {
-                        addit[offset++] = temp[j];
+                        chaptersData[offset++] = temp[j];
                     }
-                    addit[offset++] = 0x80;
+                    chaptersData[offset++] = 0x80;
                     for (int j = cdLen.Length - 1; j >= 0; j--)
                     {
-                        addit[offset++] = cdLen[j];
+                        chaptersData[offset++] = cdLen[j];
                     }
-                    addit[offset++] = 0x85;
+                    chaptersData[offset++] = 0x85;
                     for (int j = cnLen.Length - 1; j >= 0; j--)
                     {
-                        addit[offset++] = cnLen[j];
+                        chaptersData[offset++] = cnLen[j];
                     }
                     for (int j = 0; j < name.Length; j++)
                     {
-                        addit[offset++] = name[j];
+                        chaptersData[offset++] = name[j];
                     }
                 }
             }
-            return addit;
+            return chaptersData;
         }
 
         /// <summary>
@@ -1956,7 +1956,7 @@ namespace MKVLibrary
 		{
 			MKID temp = new MKID();
 			int len, fullLen;
-			string msb;
+			string hexID;
 			long oPos = br.BaseStream.Position;
 
 			temp.ID = "";
@@ -1964,16 +1964,16 @@ namespace MKVLibrary
             b = br.ReadByte();
 			fullLen = IDLength(b);
 
-            msb = b.ToString("X");
+            hexID = b.ToString("X");
 			len = 0;
 
 			while (len < fullLen-1)
 			{
                 b = br.ReadByte();
-                msb += b.ToString("X");
+                hexID += b.ToString("X");
 				len++;
 			}
-			temp.ID = msb;
+			temp.ID = hexID;
 			temp.offset = oPos;
 			temp.IDLen = (int)(br.BaseStream.Position - oPos);
 
