@@ -203,7 +203,6 @@ namespace MKVLibrary
             timecodeScale = 1000000; // Default.
             readComplete = false;
             backTrace = new LinkedList<stackElement>();
-            retTags = new MKVTags();
             // Get the file.
             // Unbuffered, so the reader always sees what the writer has put on disk.
             br = new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1));
@@ -758,7 +757,7 @@ namespace MKVLibrary
         /// </summary>
         private static void RewriteSeekHead()
         {
-            byte[] data = new byte[8];
+            byte[] data;
 
             long seekAdjust = 0;
 
@@ -886,7 +885,6 @@ namespace MKVLibrary
                     // The secondary SeekHead will be appended at the current end of the file, so
                     // its Seek must point there.
                     secondaryOffset = br.BaseStream.Length;
-                    curpos = data.Count;
                     CreateSeek(ref data, 0x114D9B74, secondaryOffset);
                     curpos = data.Count - seekInitLen;
                     // The space taken by the secondary Seek is added to the limit, so the bound
@@ -1202,7 +1200,7 @@ namespace MKVLibrary
             totalLen += 2 + pLen.Length;
             byte[] attachLen = CreateDataSizeField(totalLen);
 
-            byte[] attachment = new byte[(totalLen) + 4 + attachLen.Length];
+            byte[] attachment = new byte[totalLen + 4 + attachLen.Length];
             attachment[0] = 0x19;
             attachment[1] = 0x41;
             attachment[2] = 0xA4;
@@ -1225,10 +1223,9 @@ namespace MKVLibrary
             {
                 attachment[offset++] = fLen[i];
             }
-            byte[] bytes = encoding.GetBytes(cd.filename);
-            for (int i = 0; i < bytes.Length; i++)
+            for (int i = 0; i < fileNameBytes.Length; i++)
             {
-                attachment[offset++] = bytes[i];
+                attachment[offset++] = fileNameBytes[i];
             }
             attachment[offset++] = 0x46;
             attachment[offset++] = 0x60;
@@ -1236,7 +1233,7 @@ namespace MKVLibrary
             {
                 attachment[offset++] = mLen[i];
             }
-            bytes = encoding.GetBytes(cd.mimeType);
+            byte[] bytes = encoding.GetBytes(cd.mimeType);
             for (int i = 0; i < bytes.Length; i++)
             {
                 attachment[offset++] = bytes[i];
@@ -1256,7 +1253,7 @@ namespace MKVLibrary
 
         private static byte[] CreateChapters(chapData[] chapters)
         {
-            byte[] temp, eLen,ctLen,cdLen,stLen,enLen,ciLen,cnLen,name,edLen;
+            byte[] temp, eLen,cdLen,stLen,enLen,cnLen,name,edLen;
             int length,len;
 
             int chTotalLen=0;
@@ -1289,7 +1286,6 @@ namespace MKVLibrary
             eLen = CreateDataSizeField(chTotalLen);
             len = chTotalLen + eLen.Length + 2;
             byte[] chaptersLen = CreateDataSizeField(len);
-            len = len + chaptersLen.Length + 4;
             // The 6 is the 4-byte Chapters ID plus the 2-byte 0x45B9 ID.
             byte[] chaptersData = new byte[chTotalLen + eLen.Length + chaptersLen.Length + 6 ];
             chaptersData[0] = 0x10;
@@ -1549,7 +1545,6 @@ namespace MKVLibrary
 
             int tagTotalLen = simpleData.Length + simpleDSLen.Length + 2;
             byte[] tagDSLen = CreateDataSizeField(tagTotalLen);
-            tagTotalLen += tagDSLen.Length + 4;
             // 4 ID bytes, the Tags size, 2 ID bytes and the inner size, then the SimpleTag bytes.
             byte[] retData = new byte[6 + simpleDSLen.Length + tagDSLen.Length +
                 simpleData.Length];
@@ -1902,7 +1897,7 @@ namespace MKVLibrary
                 int vLen;
                 blockLength=GetDataSize(out vLen);
                 blockLength += vLen;
-                blockLength += (+1);
+                blockLength++;
             }
             // The new data reuses the old span only on an exact fit or with at least 3 bytes
             // spare. A smaller remainder is refused so that CreateVoid always has room for its ID
@@ -1959,7 +1954,6 @@ namespace MKVLibrary
 			string hexID;
 			long oPos = br.BaseStream.Position;
 
-			temp.ID = "";
             byte b;
             b = br.ReadByte();
 			fullLen = IDLength(b);
@@ -1977,7 +1971,6 @@ namespace MKVLibrary
 			temp.offset = oPos;
 			temp.IDLen = (int)(br.BaseStream.Position - oPos);
 
-			oPos = br.BaseStream.Position;
             temp.len = GetDataSize(out temp.dsLen);
 			
 			return temp;
@@ -2038,16 +2031,16 @@ namespace MKVLibrary
 			}
 			fieldLen = DataSizeLength(b);
             if (fieldLen == 1)
-                return ((short)(b & 0x7f));
+                return b & 0x7f;
             // For width 8 the first byte holds only the marker, so the value starts at 0 and the
             // first byte is dropped.
             if (fieldLen < 8)
-                len = (long)b ^ (1 << (8 - fieldLen));
+                len = b ^ (1 << (8 - fieldLen));
 			for (i=0;i<fieldLen-1;i++)
 			{
 				b=br.ReadByte();
 				len <<= 8;
-				len += (long)b;
+				len += b;
 			}
 			return len;
 		}
@@ -2090,7 +2083,7 @@ namespace MKVLibrary
 			{
 				ret <<= 8;
                 b = br.ReadByte();
-                ret += (int)b;
+                ret += b;
 			}
 			return ret;
 		}
@@ -2104,7 +2097,7 @@ namespace MKVLibrary
         {
             byte[] bytes;
             byte fv;
-            int currentFL, fl;
+            int fl;
 
             int datasizeLength = GetDataSizeLength(len);
             if (newBlock == true)
@@ -2207,10 +2200,7 @@ namespace MKVLibrary
 
         private static string ReadString (long len)
 		{
-			byte[] b = br.ReadBytes(CheckedLength(len));
-			UTF8Encoding encoding=new UTF8Encoding();
-			string str=encoding.GetString(b);
-			return str;
+			return encoding.GetString(br.ReadBytes(CheckedLength(len)));
         }
 		#endregion
     }
