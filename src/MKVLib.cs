@@ -1391,12 +1391,12 @@ namespace MKVLibrary
                 MKID id = GetID();
                 switch (id.ID)
                 {
-                    case "45B9":	// ChapterAtom
+                    case "45B9":	// EditionEntry
                         // Entering 0x45B9 narrows the loop to that element's end, so only its
                         // children are read.
                         Len = br.BaseStream.Position + id.len;
                         break;
-                    case "B6":	// ChapterDisplay
+                    case "B6":	// ChapterAtom
                         if (temp.title != "")
                         {
                             lcd.Add(temp);
@@ -1404,17 +1404,17 @@ namespace MKVLibrary
                         temp = new chapData();
                         temp.title = "";
                         break;
-                    case "91":	// ChapterTimeBegin
+                    case "91":	// ChapterTimeStart
                         temp.startTime = (uint)(ReadNumber(id.len) / 1000000);
                         break;
                     case "92":	// ChapterTimeEnd
                         temp.endTime = (uint)(ReadNumber(id.len) / 1000000);
                         break;
                     // 0x80 is entered, not skipped, so its child 0x85 is read as the title.
-                    case "80":	// ChapString
+                    case "80":	// ChapterDisplay
                         // Do Nothing
                         break;
-                    case "85":	// ChapLanguage???
+                    case "85":	// ChapString
 				        temp.title = ReadString(id.len);
                         break;
                     default:
@@ -1594,7 +1594,7 @@ namespace MKVLibrary
                     MKID id = GetID();
 			        switch (id.ID)
 			        {
-                        case "7373":	// Simple Tag
+                        case "7373":	// Tag
                             ReadTag(id.len, ref tags);
                             break;
                         default:
